@@ -124,9 +124,9 @@ namespace SmartGBCollector.App
             _register.Enabled = false;
             try
             {
-                // The server address is fixed here and written into the settings before any call,
-                // so it is kept even if activation later fails.
-                _settings.ServerBaseUrl = "https://collector-server.example";
+                // A server address that the settings already hold is kept; the default is written
+                // only when none is set, before any call, so it is kept even if activation fails.
+                if (string.IsNullOrWhiteSpace(_settings.ServerBaseUrl)) _settings.ServerBaseUrl = Constants.DefaultServerBaseUrl;
 
                 using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
                 {
