@@ -1,19 +1,34 @@
 using System;
 using System.Drawing;
+using System.Globalization;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 
 namespace SmartGBCollector.App
 {
     /// <summary>
-    /// The program's main window: asks for activation while no site is set, then shows the site,
-    /// the device and a list of recent events.
+    /// The program's main window: asks for activation while no site is set, then runs the timed
+    /// work (every minute the upload queue replay, every ten minutes a collection and its upload)
+    /// and shows its outcome and a list of recent events.
     /// </summary>
     internal sealed class MainForm : Form
     {
         private const int MaxEvents = 200;
+        private const string UploadEndpoint = "/api/smartgb/collector/upload";
         private readonly CollectorSettings _settings;
+        private readonly string _collectorId = MachineFingerprint.Create();
+        private readonly PendingUploadQueue _queue = new PendingUploadQueue();
+        private readonly Timer _minuteTimer = new Timer { Interval = 60 * 1000 };
+        private readonly Timer _collectTimer = new Timer { Interval = 10 * 60 * 1000 };
+        private bool _minuteRunning;
+        private bool _collectRunning;
+        private bool _lastCollectFailed;
         private Label _site;
         private Label _device;
+        private Label _dbPath;
+        private Label _collection;
+        private Label _queueCount;
         private ListBox _events;
 
         public MainForm()
@@ -21,6 +36,9 @@ namespace SmartGBCollector.App
             _settings = CollectorSettings.Load();
             InitializeComponent();
             ShowSettings();
+            ShowQueueCount();
+            _minuteTimer.Tick += async (s, e) => await RunMinuteCycleAsync();
+            _collectTimer.Tick += async (s, e) => await RunCollectionCycleAsync();
         }
 
         private void InitializeComponent()
@@ -41,6 +59,9 @@ namespace SmartGBCollector.App
 
             _site = NewLine(50);
             _device = NewLine(74);
+            _dbPath = NewLine(98);
+            _collection = NewLine(122);
+            _queueCount = NewLine(146);
 
             _events = new ListBox
             {
@@ -60,7 +81,7 @@ namespace SmartGBCollector.App
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.MaximizeBox = false;
             this.StartPosition = FormStartPosition.CenterScreen;
-            this.Controls.AddRange(new Control[] { titleLabel, _site, _device, _events });
+            this.Controls.AddRange(new Control[] { titleLabel, _site, _device, _dbPath, _collection, _queueCount, _events });
             this.ResumeLayout(false);
         }
 
@@ -75,7 +96,7 @@ namespace SmartGBCollector.App
             };
         }
 
-        protected override void OnShown(EventArgs e)
+        protected override async void OnShown(EventArgs e)
         {
             base.OnShown(e);
             while (string.IsNullOrWhiteSpace(_settings.SiteCode))
@@ -92,6 +113,140 @@ namespace SmartGBCollector.App
             }
             ShowSettings();
             AddEvent("Collector started: server " + _settings.ServerBaseUrl);
+            _minuteTimer.Start();
+            _collectTimer.Start();
+            await RunMinuteCycleAsync();
+            await RunCollectionCycleAsync();
+        }
+
+        /// <summary>
+        /// The minute's work; a tick that comes while the previous cycle still runs is skipped.
+        /// </summary>
+        internal async Task RunMinuteCycleAsync()
+        {
+            if (_minuteRunning) return;
+            _minuteRunning = true;
+            try
+            {
+                if (_queue.Count() > 0) await ReplayQueueAsync();
+            }
+            catch (Exception ex)
+            {
+                LocalLogger.Error(ex, "[MAIN] minute cycle failed");
+                AddEvent("Minute cycle failed: " + ex.Message);
+            }
+            finally
+            {
+                _minuteRunning = false;
+            }
+        }
+
+        internal async Task RunCollectionCycleAsync()
+        {
+            if (_collectRunning) return;
+            _collectRunning = true;
+            try
+            {
+                await CollectAndUploadAsync();
+            }
+            catch (Exception ex)
+            {
+                LocalLogger.Error(ex, "[MAIN] collection cycle failed");
+                AddEvent("Collection cycle failed: " + ex.Message);
+            }
+            finally
+            {
+                _collectRunning = false;
+            }
+        }
+
+        /// <summary>
+        /// Collects the jobs since LastIngestDate and uploads the result, a failed one too; a failed
+        /// upload is queued on disk. A successful collection moves LastIngestDate to the end of the
+        /// window it read, so the next one starts there.
+        /// </summary>
+        private async Task<CollectionResult> CollectAndUploadAsync()
+        {
+            await ResolveDbPathAsync();
+            bool retry = _lastCollectFailed;
+            var result = await Task.Run(() => new VersaWorksCollector().Collect(_settings, retry));
+            _lastCollectFailed = !result.Success;
+            _collection.Text = "Last collection " + DateTime.Now.ToString("HH:mm:ss") + ": " + (result.Success
+                ? string.Format(CultureInfo.InvariantCulture, "{0} rows, {1:0.###} m2, achievement rate {2}%", result.RowCount, result.Counters["printAreaM2"], result.Counters["achievementRate"])
+                : result.ErrorCode + " " + result.ErrorMessage);
+            AddEvent(_collection.Text);
+
+            var payload = JObject.FromObject(new { appId = Constants.AppId, collectorId = _collectorId, siteCode = _settings.SiteCode, result });
+            var upload = await PostAsync(UploadEndpoint, payload);
+            if (!upload.Success)
+            {
+                _queue.EnqueueUpload(payload, upload);
+                AddEvent("Upload failed, queued: " + upload.Message);
+            }
+            else AddEvent("Uploaded " + result.RowCount + " rows");
+            ShowQueueCount();
+
+            if (result.Success)
+            {
+                _settings.LastIngestDate = DateTime.ParseExact((string)result.Diagnostics["dateTo"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                _settings.Save();
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Finds the job database from KpiPath or the install folders; a found path becomes
+        /// KpiPath.
+        /// </summary>
+        private async Task<string> ResolveDbPathAsync()
+        {
+            var resolution = await Task.Run(() => RipPathResolver.ResolveVersaWorksDb(_settings.KpiPath));
+            if (!resolution.Found)
+            {
+                AddEvent(resolution.Message + " Checked: " + RipPathResolver.FormatCheckedPaths(resolution.CheckedPaths, 10));
+            }
+            else if (resolution.Path != _settings.KpiPath)
+            {
+                _settings.KpiPath = resolution.Path;
+                _settings.Save();
+            }
+            _dbPath.Text = "DB: " + resolution.Message;
+            return resolution.Message;
+        }
+
+        /// <summary>
+        /// Posts every queued item to its own endpoint; a sent item leaves the queue, a failed one
+        /// stays with its attempt recorded. Returns how many were sent.
+        /// </summary>
+        internal async Task<int> ReplayQueueAsync()
+        {
+            int sent = 0;
+            foreach (var file in _queue.ListItems())
+            {
+                var post = await PostAsync(file.Item.Endpoint, file.Item.Payload);
+                if (post.Success)
+                {
+                    _queue.MarkSuccess(file.Path);
+                    sent++;
+                }
+                else _queue.MarkFailure(file, post);
+            }
+            ShowQueueCount();
+            AddEvent("Upload queue replay: sent " + sent + ", " + _queue.Count() + " left");
+            return sent;
+        }
+
+        private async Task<ApiResult> PostAsync(string endpoint, object payload)
+        {
+            using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
+            {
+                return await api.PostAsync(endpoint, payload);
+            }
+        }
+
+        private void ShowQueueCount()
+        {
+            _queueCount.Text = "Upload queue: " + _queue.Count();
         }
 
         private void ShowSettings()

@@ -69,6 +69,7 @@ namespace ForgeGateServer
             switch (request.HttpMethod + " " + path)
             {
                 case "GET /api/smartgb/collector/ping":
+                case "POST /api/smartgb/collector/upload":
                     Answer(context, 200, new JObject { ["ok"] = true });
                     break;
                 case "POST /api/smartgb/collector/activate":

@@ -1,4 +1,6 @@
 using System;
+using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -46,6 +48,36 @@ namespace SmartGBCollector.Tests
         {
             Server = new StubServer(_port, SitesPath);
             Server.Start();
+        }
+
+        /// <summary>
+        /// A job database in the RIP software's layout, one job per entry, areas in millimetres.
+        /// </summary>
+        public string MakeJobDb(params (string Name, int X, int Y, DateTime End)[] jobs)
+        {
+            var path = Path.Combine(Dir, "jobs.db");
+            using (var conn = new SQLiteConnection("Data Source=" + path))
+            {
+                conn.Open();
+                using (var create = new SQLiteCommand("CREATE TABLE job_info (key INTEGER PRIMARY KEY, page_size_x REAL, page_size_y REAL); CREATE TABLE job_setting (key INTEGER PRIMARY KEY, job_name TEXT, copies TEXT, print_area_x REAL, print_area_y REAL); CREATE TABLE job_history (key INTEGER PRIMARY KEY, job_setting_key INTEGER, job_info_key INTEGER); CREATE TABLE operation_rip_print (key INTEGER PRIMARY KEY, job_history_key INTEGER, print_start TEXT, print_end TEXT);", conn))
+                {
+                    create.ExecuteNonQuery();
+                }
+                for (int key = 1; key <= jobs.Length; key++)
+                {
+                    var job = jobs[key - 1];
+                    using (var insert = new SQLiteCommand("INSERT INTO job_info VALUES (@key, 1000, 2000); INSERT INTO job_setting VALUES (@key, @name, '1', @x, @y); INSERT INTO job_history VALUES (@key, @key, @key); INSERT INTO operation_rip_print VALUES (@key, @key, @end, @end);", conn))
+                    {
+                        insert.Parameters.AddWithValue("@key", key);
+                        insert.Parameters.AddWithValue("@name", job.Name);
+                        insert.Parameters.AddWithValue("@x", job.X);
+                        insert.Parameters.AddWithValue("@y", job.Y);
+                        insert.Parameters.AddWithValue("@end", job.End.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                        insert.ExecuteNonQuery();
+                    }
+                }
+            }
+            return path;
         }
 
         public void Dispose()
