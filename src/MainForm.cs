@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -9,21 +11,25 @@ namespace SmartGBCollector.App
 {
     /// <summary>
     /// The program's main window: asks for activation while no site is set, then runs the timed
-    /// work (every minute the upload queue replay, every ten minutes a collection and its upload)
-    /// and shows its outcome and a list of recent events.
+    /// work (every minute a device ping, a heartbeat, the server's commands and the upload queue
+    /// replay; every ten minutes a collection and its upload) and shows its outcome and a list of
+    /// recent events.
     /// </summary>
     internal sealed class MainForm : Form
     {
         private const int MaxEvents = 200;
         private const string UploadEndpoint = "/api/smartgb/collector/upload";
+        private const string CommandResultEndpoint = "/api/smartgb/collector/commands/result";
         private readonly CollectorSettings _settings;
         private readonly string _collectorId = MachineFingerprint.Create();
         private readonly PendingUploadQueue _queue = new PendingUploadQueue();
+        private readonly CommandHistoryStore _history = new CommandHistoryStore();
         private readonly Timer _minuteTimer = new Timer { Interval = 60 * 1000 };
         private readonly Timer _collectTimer = new Timer { Interval = 10 * 60 * 1000 };
         private bool _minuteRunning;
         private bool _collectRunning;
         private bool _lastCollectFailed;
+        private string _deviceMessage = "";
         private Label _site;
         private Label _device;
         private Label _dbPath;
@@ -128,6 +134,9 @@ namespace SmartGBCollector.App
             _minuteRunning = true;
             try
             {
+                await PingDeviceAsync();
+                await SendHeartbeatAsync();
+                await RunCommandsAsync();
                 if (_queue.Count() > 0) await ReplayQueueAsync();
             }
             catch (Exception ex)
@@ -236,6 +245,93 @@ namespace SmartGBCollector.App
             return sent;
         }
 
+        private async Task<string> PingDeviceAsync()
+        {
+            var ping = await ReachabilityProbe.PingAsync(_settings.DeviceIp);
+            _deviceMessage = ping.Message;
+            ShowSettings();
+            return ping.Message;
+        }
+
+        private async Task<ApiResult> SendHeartbeatAsync()
+        {
+            var heartbeat = new { appId = Constants.AppId, collectorId = _collectorId, siteCode = _settings.SiteCode, version = Assembly.GetExecutingAssembly().GetName().Version.ToString(3), queueCount = _queue.Count(), deviceIp = _settings.DeviceIp, device = _deviceMessage };
+            var post = await PostAsync("/api/smartgb/collector/heartbeat", heartbeat);
+            if (!post.Success) AddEvent("Heartbeat failed: " + post.Message);
+            return post;
+        }
+
+        /// <summary>
+        /// Runs each command the server has queued whose key is not yet in the history, reports
+        /// its result and records it, so no command runs twice, across restarts too.
+        /// </summary>
+        internal async Task RunCommandsAsync()
+        {
+            List<SmartGBCommand> commands;
+            using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
+            {
+                commands = await api.GetCommandsAsync(_collectorId, _settings.SiteCode);
+            }
+            foreach (var cmd in commands)
+            {
+                if (_history.IsCompleted(cmd.Key)) continue;
+                var report = new CommandResultRequest { CollectorId = _collectorId, SiteCode = _settings.SiteCode, CommandId = cmd.CommandId, CommandSeq = cmd.CommandSeq, CommandType = cmd.CommandType, StartedAt = DateTime.Now.ToString("o") };
+                try
+                {
+                    report.ErrorMessage = await RunCommandAsync(cmd, report);
+                }
+                catch (Exception ex)
+                {
+                    LocalLogger.Error(ex, "[COMMAND] " + cmd.CommandType + " failed");
+                    report.ErrorMessage = ex.GetType().Name + ": " + ex.Message;
+                }
+                report.Status = report.ErrorMessage == null ? "SUCCESS" : "FAILED";
+                report.CompletedAt = DateTime.Now.ToString("o");
+                var post = await PostAsync(CommandResultEndpoint, report);
+                if (!post.Success) _queue.Enqueue(CommandResultEndpoint, report, post);
+                _history.MarkCompleted(cmd.Key);
+                AddEvent("Command " + cmd.CommandType + " " + report.Status + ": " + (report.ErrorMessage ?? report.Message));
+            }
+        }
+
+        /// <summary>
+        /// Runs one command, setting the report's Message; returns the error, or null on success.
+        /// </summary>
+        private async Task<string> RunCommandAsync(SmartGBCommand cmd, CommandResultRequest report)
+        {
+            switch (cmd.CommandType)
+            {
+                case CommandTypes.CollectNow:
+                    var result = await CollectAndUploadAsync();
+                    report.Message = result.Success ? "Collected " + result.RowCount + " rows" : result.ErrorMessage;
+                    return result.Success ? null : result.ErrorCode;
+                case CommandTypes.UpdateNow:
+                    ApiResult download;
+                    using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
+                    {
+                        download = await api.DownloadSettingsAsync(_settings);
+                    }
+                    if (!download.Success) return download.Message;
+                    _settings.Save();
+                    ShowSettings();
+                    report.Message = "Settings updated: site " + _settings.SiteName + " (" + _settings.SiteCode + "), device " + _settings.DeviceIp;
+                    return null;
+                case CommandTypes.RefreshStatus:
+                    report.Message = await PingDeviceAsync() + " / " + await ResolveDbPathAsync();
+                    return null;
+                case CommandTypes.SendHeartbeat:
+                    var heartbeat = await SendHeartbeatAsync();
+                    report.Message = "Heartbeat sent";
+                    return heartbeat.Success ? null : heartbeat.Message;
+                case CommandTypes.UploadReplay:
+                    int sent = await ReplayQueueAsync();
+                    report.Message = "Upload queue replay: sent " + sent + ", " + _queue.Count() + " left";
+                    return null;
+                default:
+                    return "Unknown command type";
+            }
+        }
+
         private async Task<ApiResult> PostAsync(string endpoint, object payload)
         {
             using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
@@ -252,7 +348,7 @@ namespace SmartGBCollector.App
         private void ShowSettings()
         {
             _site.Text = "Site: " + _settings.SiteName + " (" + _settings.SiteCode + ")";
-            _device.Text = "Device: " + _settings.DeviceIp;
+            _device.Text = "Device: " + _settings.DeviceIp + "  " + _deviceMessage;
         }
 
         private void AddEvent(string message)

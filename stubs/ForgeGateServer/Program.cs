@@ -1,7 +1,8 @@
 // Stand-in for the collector server, so that SmartGBCollector can be run and tested on this
 // machine. It is not the real server: it serves the collector's calls on HttpListener, answers
-// activation and settings from sites.json, keeps pending commands in memory, and prints and keeps
-// every request it receives (GET /stub/log).
+// activation and settings from sites.json, keeps pending commands in memory (queued with
+// POST /stub/commands {siteCode, commandType[, commandId]}), and prints and keeps every request it
+// receives (GET /stub/log).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,12 +71,33 @@ namespace ForgeGateServer
             {
                 case "GET /api/smartgb/collector/ping":
                 case "POST /api/smartgb/collector/upload":
+                case "POST /api/smartgb/collector/heartbeat":
                     Answer(context, 200, new JObject { ["ok"] = true });
                     break;
                 case "POST /api/smartgb/collector/activate":
                     var site = ReadSites()[(string)JObject.Parse(body)["activationCode"] ?? ""];
                     if (site == null) Answer(context, 404, new JObject { ["message"] = "Unknown activation code" });
                     else Answer(context, 200, site);
+                    break;
+                case "GET /api/smartgb/collector/settings":
+                    var entry = ReadSites().Properties().Select(p => p.Value).FirstOrDefault(v => (string)v["siteCode"] == request.QueryString["siteCode"]);
+                    if (entry == null) Answer(context, 404, new JObject { ["message"] = "Unknown site" });
+                    else Answer(context, 200, entry);
+                    break;
+                case "GET /api/smartgb/collector/commands":
+                    lock (_pending) Answer(context, 200, new JArray(_pending.Where(c => (string)c["siteCode"] == request.QueryString["siteCode"])));
+                    break;
+                case "POST /api/smartgb/collector/commands/result":
+                    var commandId = (string)JObject.Parse(body).GetValue("commandId", StringComparison.OrdinalIgnoreCase);
+                    lock (_pending) _pending.RemoveAll(c => (string)c["commandId"] == commandId);
+                    Answer(context, 200, new JObject { ["ok"] = true });
+                    break;
+                case "POST /stub/commands":
+                    var command = JObject.Parse(body);
+                    command["commandId"] = (string)command["commandId"] ?? Guid.NewGuid().ToString("N");
+                    command["issuedAt"] = DateTime.Now;
+                    lock (_pending) _pending.Add(command);
+                    Answer(context, 200, command);
                     break;
                 case "GET /stub/log":
                     Answer(context, 200, Log);

@@ -2,6 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
@@ -78,6 +79,20 @@ namespace SmartGBCollector.Tests
                 }
             }
             return path;
+        }
+
+        public void QueueCommand(string siteCode, string commandType, string commandId = null)
+        {
+            using (var web = new WebClient())
+            {
+                web.UploadString(ServerUrl + "/stub/commands", new JObject { ["siteCode"] = siteCode, ["commandType"] = commandType, ["commandId"] = commandId }.ToString());
+            }
+        }
+
+        /// <summary>The JSON bodies that the stand-in received on one path.</summary>
+        public JObject[] Received(string path)
+        {
+            return Server.Log.Where(r => (string)r["path"] == path).Select(r => JObject.Parse((string)r["body"])).ToArray();
         }
 
         public void Dispose()
