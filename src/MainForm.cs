@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Reflection;
@@ -26,6 +25,7 @@ namespace SmartGBCollector.App
         private readonly CommandHistoryStore _history = new CommandHistoryStore();
         private readonly Timer _minuteTimer = new Timer { Interval = 60 * 1000 };
         private readonly Timer _collectTimer = new Timer { Interval = 10 * 60 * 1000 };
+        private ForgeGateApiClient _api;
         private bool _minuteRunning;
         private bool _collectRunning;
         private bool _lastCollectFailed;
@@ -186,7 +186,7 @@ namespace SmartGBCollector.App
             AddEvent(_collection.Text);
 
             var payload = JObject.FromObject(new { appId = Constants.AppId, collectorId = _collectorId, siteCode = _settings.SiteCode, result });
-            var upload = await PostAsync(UploadEndpoint, payload);
+            var upload = await Api.PostAsync(UploadEndpoint, payload);
             if (!upload.Success)
             {
                 _queue.EnqueueUpload(payload, upload);
@@ -232,7 +232,7 @@ namespace SmartGBCollector.App
             int sent = 0;
             foreach (var file in _queue.ListItems())
             {
-                var post = await PostAsync(file.Item.Endpoint, file.Item.Payload);
+                var post = await Api.PostAsync(file.Item.Endpoint, file.Item.Payload);
                 if (post.Success)
                 {
                     _queue.MarkSuccess(file.Path);
@@ -256,7 +256,7 @@ namespace SmartGBCollector.App
         private async Task<ApiResult> SendHeartbeatAsync()
         {
             var heartbeat = new { appId = Constants.AppId, collectorId = _collectorId, siteCode = _settings.SiteCode, version = Assembly.GetExecutingAssembly().GetName().Version.ToString(3), queueCount = _queue.Count(), deviceIp = _settings.DeviceIp, device = _deviceMessage };
-            var post = await PostAsync("/api/smartgb/collector/heartbeat", heartbeat);
+            var post = await Api.PostAsync("/api/smartgb/collector/heartbeat", heartbeat);
             if (!post.Success) AddEvent("Heartbeat failed: " + post.Message);
             return post;
         }
@@ -267,12 +267,7 @@ namespace SmartGBCollector.App
         /// </summary>
         internal async Task RunCommandsAsync()
         {
-            List<SmartGBCommand> commands;
-            using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
-            {
-                commands = await api.GetCommandsAsync(_collectorId, _settings.SiteCode);
-            }
-            foreach (var cmd in commands)
+            foreach (var cmd in await Api.GetCommandsAsync(_collectorId, _settings.SiteCode))
             {
                 if (_history.IsCompleted(cmd.Key)) continue;
                 var report = new CommandResultRequest { CollectorId = _collectorId, SiteCode = _settings.SiteCode, CommandId = cmd.CommandId, CommandSeq = cmd.CommandSeq, CommandType = cmd.CommandType, StartedAt = DateTime.Now.ToString("o") };
@@ -287,7 +282,7 @@ namespace SmartGBCollector.App
                 }
                 report.Status = report.ErrorMessage == null ? "SUCCESS" : "FAILED";
                 report.CompletedAt = DateTime.Now.ToString("o");
-                var post = await PostAsync(CommandResultEndpoint, report);
+                var post = await Api.PostAsync(CommandResultEndpoint, report);
                 if (!post.Success) _queue.Enqueue(CommandResultEndpoint, report, post);
                 _history.MarkCompleted(cmd.Key);
                 AddEvent("Command " + cmd.CommandType + " " + report.Status + ": " + (report.ErrorMessage ?? report.Message));
@@ -306,11 +301,7 @@ namespace SmartGBCollector.App
                     report.Message = result.Success ? "Collected " + result.RowCount + " rows" : result.ErrorMessage;
                     return result.Success ? null : result.ErrorCode;
                 case CommandTypes.UpdateNow:
-                    ApiResult download;
-                    using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
-                    {
-                        download = await api.DownloadSettingsAsync(_settings);
-                    }
+                    var download = await Api.DownloadSettingsAsync(_settings);
                     if (!download.Success) return download.Message;
                     _settings.Save();
                     ShowSettings();
@@ -332,12 +323,19 @@ namespace SmartGBCollector.App
             }
         }
 
-        private async Task<ApiResult> PostAsync(string endpoint, object payload)
+        /// <summary>
+        /// The server client, made at its first use, which comes after activation has set
+        /// ServerBaseUrl.
+        /// </summary>
+        private ForgeGateApiClient Api
         {
-            using (var api = new ForgeGateApiClient(_settings.ServerBaseUrl))
-            {
-                return await api.PostAsync(endpoint, payload);
-            }
+            get { return _api ?? (_api = new ForgeGateApiClient(_settings.ServerBaseUrl)); }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _api != null) _api.Dispose();
+            base.Dispose(disposing);
         }
 
         private void ShowQueueCount()
