@@ -24,12 +24,16 @@ namespace SmartGBCollector.App
             try
             {
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT " + property + " FROM " + className))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    foreach (ManagementBaseObject item in searcher.Get())
+                    foreach (ManagementBaseObject item in results)
                     {
-                        string value = item[property] == null ? null : item[property].ToString();
-                        // Blank or null values are skipped; the first non-blank instance wins.
-                        if (!string.IsNullOrWhiteSpace(value)) return value.Trim();
+                        using (item)
+                        {
+                            string value = item[property] == null ? null : item[property].ToString();
+                            // Blank or null values are skipped; the first non-blank instance wins.
+                            if (!string.IsNullOrWhiteSpace(value)) return value.Trim();
+                        }
                     }
                 }
             }
