@@ -45,9 +45,9 @@ namespace SmartGBCollector.App
             return answer.Result;
         }
 
-        public async Task<ApiResult> DownloadSettingsAsync(CollectorSettings settings)
+        public async Task<ApiResult> DownloadSettingsAsync(string collectorId, CollectorSettings settings)
         {
-            var answer = await SendAsync(HttpMethod.Get, "/api/smartgb/collector/settings" + Query(MachineFingerprint.Create(), settings.SiteCode), null).ConfigureAwait(false);
+            var answer = await SendAsync(HttpMethod.Get, "/api/smartgb/collector/settings" + Query(collectorId, settings.SiteCode), null).ConfigureAwait(false);
             if (answer.Result.Success) ApplySettings(answer.Body, settings);
             return answer.Result;
         }

@@ -301,7 +301,7 @@ namespace SmartGBCollector.App
                     report.Message = result.Success ? "Collected " + result.RowCount + " rows" : result.ErrorMessage;
                     return result.Success ? null : result.ErrorCode;
                 case CommandTypes.UpdateNow:
-                    var download = await Api.DownloadSettingsAsync(_settings);
+                    var download = await Api.DownloadSettingsAsync(_collectorId, _settings);
                     if (!download.Success) return download.Message;
                     _settings.Save();
                     ShowSettings();
