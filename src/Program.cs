@@ -1,20 +1,15 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Net.NetworkInformation; // ping
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Management;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -28,7 +23,7 @@ namespace SmartGBCollector.App
         {
             // A named mutex held for the whole run keeps a second copy of the agent from starting;
             // the using block releases it when the message loop ends.
-            using (var mutex = new System.Threading.Mutex(true, @"SmartGBCollector_SingleInstance", out bool createdNew))
+            using (var mutex = new Mutex(true, @"SmartGBCollector_SingleInstance", out bool createdNew))
             {
                 if (!createdNew)
                 {
@@ -217,16 +212,16 @@ namespace SmartGBCollector.App
 
             // Every child folder of these system roots is searched as well, so scanning can be
             // slow on machines with many installed programs.
-            AddMatchingChildren(roots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-            AddMatchingChildren(roots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
-            AddMatchingChildren(roots, Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+            AddChildDirectories(roots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+            AddChildDirectories(roots, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
+            AddChildDirectories(roots, Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
 
             // Roots are deduplicated without regard to case, since Windows paths are
             // case-insensitive and the same folder can be added both directly and as a child.
             return roots.Distinct(StringComparer.OrdinalIgnoreCase);
         }
 
-        private static void AddMatchingChildren(List<string> roots, string root)
+        private static void AddChildDirectories(List<string> roots, string root)
         {
             if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root)) return;
             try
@@ -234,7 +229,6 @@ namespace SmartGBCollector.App
                 foreach (var child in Directory.EnumerateDirectories(root))
                 {
                     AddRoot(roots, child);
-                    Path.GetFileName(child);
                 }
             }
             catch (Exception ex)
@@ -354,6 +348,7 @@ namespace SmartGBCollector.App
     internal sealed class PendingUploadQueue
     {
         private const int MaxItems = 500;
+        private const int MaxErrorLength = 500;
         private const int MaxAgeDays = 14;
         private const long MaxItemBytes = 5L * 1024L * 1024L;
         private const long MaxTotalBytes = 100L * 1024L * 1024L;
@@ -630,7 +625,7 @@ namespace SmartGBCollector.App
             // messages are cut and marked with an ellipsis.
             if (string.IsNullOrWhiteSpace(message)) return "";
             message = message.Replace("\r", " ").Replace("\n", " ");
-            return message.Length <= MaxItems ? message : message.Substring(0, MaxItems) + "...";
+            return message.Length <= MaxErrorLength ? message : message.Substring(0, MaxErrorLength) + "...";
         }
     }
 }
