@@ -8,7 +8,7 @@ namespace SmartGBCollector.App
         /// <summary>
         /// Defaults to this collector's name unless the caller sets it.
         /// </summary>
-        public string AppId { get; set; } = "SmartGBCollector";
+        public string AppId { get; set; } = Constants.AppId;
         public string CollectorId { get; set; }
         public string SiteCode { get; set; }
         public string CommandId { get; set; }
