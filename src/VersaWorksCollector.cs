@@ -42,20 +42,18 @@ namespace SmartGBCollector.App
             {
                 if (!ValidatePath(settings, result)) return Finish(result, sw);
                 DateTime from;
-                DateTime to;
                 // With no previous ingest the window starts at local midnight of yesterday, so a
                 // first run covers yesterday and today so far.
                 if (settings.LastIngestDate == null)
                 {
-                    var today = DateTime.Now.Date;
-                    from = today.AddDays(-1);
+                    from = DateTime.Now.Date.AddDays(-1);
                 }
                 else
                 {
                     from = settings.LastIngestDate.Value;
                 }
                 // Local time, not UTC, matching the local-time text the query compares against.
-                to = DateTime.Now;
+                var to = DateTime.Now;
                 // Both bounds are sent as text in this fixed format, so the comparison in SQL is a
                 // string comparison and relies on print_end being stored in the same sortable
                 // format.
